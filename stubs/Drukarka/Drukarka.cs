@@ -80,23 +80,26 @@ namespace Drukarka
                 return new byte[] { NAK };
             }
 
-            if (ilosc >= 3 && rozkaz[1] == '+' && rozkaz[2] == 0x0C)
+            if (ilosc >= 3 && rozkaz[1] == '+')
             {
-                byte[] status = new byte[8];
-                if (off_line)
-                    status[4] = 0x08;
-                else
-                    status[3] = 0x40;
-                if (zwora)
-                    status[3] |= 0x04;
-                return Ramka(status);
+                if (rozkaz[2] == 0x0C)
+                {
+                    byte[] status = new byte[8];
+                    if (off_line)
+                        status[4] = 0x08;
+                    else
+                        status[3] = 0x40;
+                    if (zwora)
+                        status[3] |= 0x04;
+                    return Ramka(status);
+                }
+
+                if (rozkaz[2] == 'f')
+                    return Ramka(new byte[] { 0x00, (byte)(zwora ? 0x08 : 0x00) });
+
+                if (rozkaz[2] == 'o')
+                    return Ramka(Encoding.GetEncoding(852).GetBytes(ostatni_blad));
             }
-
-            if (ilosc >= 3 && rozkaz[1] == '+' && rozkaz[2] == 'f')
-                return Ramka(new byte[] { 0x00, (byte)(zwora ? 0x08 : 0x00) });
-
-            if (ilosc >= 3 && rozkaz[1] == '+' && rozkaz[2] == 'o')
-                return Ramka(Encoding.GetEncoding(852).GetBytes(ostatni_blad));
 
             return new byte[] { ACK };
         }
