@@ -17,6 +17,17 @@ PTY_DRUKARKA=/tmp/ndf_rs_drukarka
 SLOT_PRZEKAZNIKA=1
 SLOT_WOLNY=2
 
+# Ustawienia bazy danych z config.xml (/CONFIG/DATABASE), z którego czyta je DF_MySQL
+CONFIG=src/Niezawodna_Drukarka_Fiskalna/Niezawodna_Drukarka_Fiskalna/config.xml
+ustawienie()
+{
+    sed -n "s:.*<$1>\(.*\)</$1>.*:\1:p" $CONFIG | sed 's/&lt;/</g; s/&gt;/>/g; s/&amp;/\&/g'
+}
+SERWER_BAZY=$(ustawienie Server)
+BAZA=$(ustawienie Database)
+UZYTKOWNIK=$(ustawienie Uid)
+HASLO=$(ustawienie Password)
+
 for plik in "$RUN"/*.pid; do
     [ -e "$plik" ] || continue
     kill "$(cat "$plik")" 2>/dev/null || true
@@ -47,17 +58,17 @@ dotnet build Niezawodna_Drukarka_Fiskalna.slnx > "$RUN/build.log" 2>&1 || { cat 
 gcc -shared -fPIC -o stubs/bin/linie_modemu.so stubs/linie_modemu.c -ldl
 
 # Baza danych dla DF_MySQL: host, baza, użytkownik, tabela i wolne sloty
-grep -q "db-server.example" /etc/hosts || echo "127.0.0.1 db-server.example" >> /etc/hosts
+grep -q "$SERWER_BAZY" /etc/hosts || echo "127.0.0.1 $SERWER_BAZY" >> /etc/hosts
 service mariadb start > "$RUN/mariadb.log" 2>&1 || { cat "$RUN/mariadb.log"; exit 1; }
 mysql <<SQL
-CREATE DATABASE IF NOT EXISTS service_tool;
-CREATE USER IF NOT EXISTS 'servicetool'@'localhost' IDENTIFIED BY '<DB_PASSWORD>';
-CREATE USER IF NOT EXISTS 'servicetool'@'%' IDENTIFIED BY '<DB_PASSWORD>';
-GRANT ALL ON service_tool.* TO 'servicetool'@'localhost';
-GRANT ALL ON service_tool.* TO 'servicetool'@'%';
+CREATE DATABASE IF NOT EXISTS $BAZA;
+CREATE USER IF NOT EXISTS '$UZYTKOWNIK'@'localhost' IDENTIFIED BY '$HASLO';
+CREATE USER IF NOT EXISTS '$UZYTKOWNIK'@'%' IDENTIFIED BY '$HASLO';
+GRANT ALL ON $BAZA.* TO '$UZYTKOWNIK'@'localhost';
+GRANT ALL ON $BAZA.* TO '$UZYTKOWNIK'@'%';
 SQL
-mysql service_tool < src/C_/communication.sql
-mysql service_tool -e "REPLACE INTO communication VALUES ($SLOT_PRZEKAZNIKA, '', '', 'WOLNY'), ($SLOT_WOLNY, '', '', 'WOLNY');"
+mysql "$BAZA" < src/C_/communication.sql
+mysql "$BAZA" -e "REPLACE INTO communication VALUES ($SLOT_PRZEKAZNIKA, '', '', 'WOLNY'), ($SLOT_WOLNY, '', '', 'WOLNY');"
 
 DRUKARKA=stubs/Drukarka/bin/Debug/net48/Drukarka.exe
 uruchom drukarka_zwora mono $DRUKARKA TCP $DRUKARKA_ZWORA ZWORA
@@ -75,5 +86,6 @@ uruchom drukarka_rs mono $DRUKARKA RS $PTY_DRUKARKA ZWORA
 czekaj_na_port $DRUKARKA_ZWORA
 czekaj_na_port $DRUKARKA_BEZ_ZWORY
 czekaj_na_port $DRUKARKA_OFF_LINE
-uruchom przekaznik mono stubs/Przekaznik/bin/Debug/net48/Przekaznik.exe $SLOT_PRZEKAZNIKA 127.0.0.1 $DRUKARKA_ZWORA
+# Przekaźnik czyta config.xml z katalogu roboczego: uruchamia się w katalogu programu
+uruchom przekaznik env -C stubs/Przekaznik/bin/Debug/net48 mono Przekaznik.exe $SLOT_PRZEKAZNIKA 127.0.0.1 $DRUKARKA_ZWORA
 echo "start.sh: zaślepki uruchomione (dzienniki w $RUN)"

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Windows.Forms;
 using System.Data;
+using System.Xml;
 
 using MySql.Data.MySqlClient;
 
@@ -17,10 +18,14 @@ namespace DF_PROTOCOL
         public MySqlConnection Connect()
         {
             //Zmiana bazy danych
-            server = "db-server.example";
-            database = "service_tool";
-            uid = "servicetool";
-            password = "<DB_PASSWORD>";
+            //Ustawienia połączenia w pliku config.xml (/CONFIG/DATABASE) w katalogu roboczym
+            XmlDocument CONFIG = new XmlDocument();
+            CONFIG.Load(System.Environment.CurrentDirectory + "\\config.xml");
+            XmlNode baza = CONFIG.SelectSingleNode("/CONFIG/DATABASE");
+            server = baza.SelectSingleNode("Server").InnerText;
+            database = baza.SelectSingleNode("Database").InnerText;
+            uid = baza.SelectSingleNode("Uid").InnerText;
+            password = baza.SelectSingleNode("Password").InnerText;
             //Inicjalizacja włąsności połączenia z bazą
             string connString = "SERVER=" + server + ";" + "DATABASE=" + database + ";" + "UID=" + uid + ";" + "PASSWORD=" + password + ";";
             MySqlConnection Connection_New = new MySqlConnection(connString);

@@ -85,10 +85,11 @@ namespace Drukarka
                 if (rozkaz[2] == 0x0C)
                 {
                     byte[] status = new byte[8];
-                    if (off_line)
-                        status[4] = 0x08;
-                    else
+                    if (!off_line)
+                    {
                         status[3] = 0x40;
+                        status[4] = 0x08;
+                    }
                     if (zwora)
                         status[3] |= 0x04;
                     return Ramka(status);

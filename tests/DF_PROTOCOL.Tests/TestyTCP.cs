@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -43,19 +44,66 @@ namespace DF_PROTOCOL.Tests
         }
 
         [Fact]
+        public void Port_powyzej_32767()
+        {
+            TcpListener odbiorca = new TcpListener(IPAddress.Loopback, 40001);
+            odbiorca.Start();
+            try
+            {
+                DF_PROTOCOL df = new DF_PROTOCOL();
+                df.TCP_port = "40001";
+                Assert.True(df.DF_Connect("TCP", "127.0.0.1"));
+                df.DF_Disconnect("TCP");
+            }
+            finally
+            {
+                odbiorca.Stop();
+            }
+        }
+
+        [Fact]
+        public void Rozkazy_po_zerwaniu_polaczenia_przez_drukarke()
+        {
+            TcpListener odbiorca = new TcpListener(IPAddress.Loopback, 16008);
+            odbiorca.Start();
+            try
+            {
+                // Drukarka odpowiada na status długi (on-line, sieć zasilająca) i zrywa połączenie
+                Task.Run(() =>
+                {
+                    TcpClient klient = odbiorca.AcceptTcpClient();
+                    klient.GetStream().Read(new byte[3], 0, 3);
+                    klient.GetStream().Write(new byte[] { 0x1B, 0x72, 0x00, 0x08, 0x00, 0x00, 0x00, 0x40, 0x08, 0x00, 0x00, 0x00 }, 0, 12);
+                    klient.Close();
+                });
+                DF_PROTOCOL df = new DF_PROTOCOL();
+                df.TCP_port = "16008";
+                Assert.True(df.DF_Connect("TCP", "127.0.0.1"));
+                Assert.NotEqual("ACK", df.DF_Wyslij_Rozkaz_Z_Potwierdzeniem("ESC MFB p"));
+
+                Assert.Equal("BRAK KOMUNIKACJU Z DF !!", df.DF_Wyslij_Rozkaz_Z_Potwierdzeniem("ESC MFB p"));
+                df.RAW_Wyslij("ESC MFB p");
+            }
+            finally
+            {
+                odbiorca.Stop();
+            }
+        }
+
+        [Fact]
         public void Status_drukarki_z_bajtow_statusu()
         {
             DF_PROTOCOL df = Polacz(DRUKARKA_ZWORA);
             Assert.Equal("ON-LINE", df.Status_Drukarki("TCP", "127.0.0.1"));
-            Assert.Equal(new byte[] { 0x1B, 0x72, 0x00, 0x08, 0x00, 0x00, 0x00, 0x44, 0x00, 0x00, 0x00, 0x00 }, df.DF_Status);
+            Assert.Equal(new byte[] { 0x1B, 0x72, 0x00, 0x08, 0x00, 0x00, 0x00, 0x44, 0x08, 0x00, 0x00, 0x00 }, df.DF_Status);
             Assert.True(df.DF_STATUS_siec_zasilajaca_obecna);
             Assert.True(df.DF_STATUS_zwora_serwisanta_w_pozycji_aktywnej);
-            Assert.False(df.DF_STATUS_drukarka_pracuje_on_line);
+            Assert.True(df.DF_STATUS_drukarka_pracuje_on_line);
 
             df = Polacz(DRUKARKA_OFF_LINE);
             Assert.Equal("OFF-LINE", df.Status_Drukarki("TCP", "127.0.0.1"));
             Assert.False(df.DF_STATUS_siec_zasilajaca_obecna);
-            Assert.True(df.DF_STATUS_drukarka_pracuje_on_line);
+            Assert.False(df.DF_STATUS_drukarka_pracuje_on_line);
         }
 
         [Fact]

@@ -692,7 +692,7 @@ namespace DF_PROTOCOL
                 stm.Write(buffer, offset, size);
                 return "OK";
             }
-            catch (IOException)
+            catch (Exception)
             {
                 return "BRAK KOMUNIKACJU Z DF !!";
             }
@@ -801,7 +801,7 @@ namespace DF_PROTOCOL
 
                         DF_Socket = new TcpClient();
                         DF_Socket.ReceiveTimeout = 2000;
-                        DF_Socket.Connect(Interfejs_Nazwa, Convert.ToInt16(_TCP_port));
+                        DF_Socket.Connect(Interfejs_Nazwa, Convert.ToUInt16(_TCP_port));
                         stm = DF_Socket.GetStream();
                         _connect = true;
                     }
@@ -1130,7 +1130,7 @@ namespace DF_PROTOCOL
 
                     _wynik_operacji = true;
                 }
-                catch (IOException)
+                catch (Exception)
                 {
                     _wynik_operacji = false;
                     return _wynik_operacji;
@@ -1621,7 +1621,7 @@ namespace DF_PROTOCOL
             {
                 if (DF_KONTROLA_OBECNOSCI(Interfejs))
                 {
-                    if (_drukarka_pracuje_on_line)
+                    if (!_drukarka_pracuje_on_line)
                         wynik_operacji = "OFF-LINE";
                     else
                         wynik_operacji = "ON-LINE";
@@ -1632,7 +1632,7 @@ namespace DF_PROTOCOL
             {
                 if (DF_KONTROLA_OBECNOSCI(Interfejs))
                 {
-                    if (_drukarka_pracuje_on_line)
+                    if (!_drukarka_pracuje_on_line)
                         wynik_operacji = "OFF-LINE";
                     else
                         wynik_operacji = "ON-LINE";
