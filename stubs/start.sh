@@ -17,17 +17,6 @@ PTY_DRUKARKA=/tmp/ndf_rs_drukarka
 SLOT_PRZEKAZNIKA=1
 SLOT_WOLNY=2
 
-# Ustawienia bazy danych z config.xml (/CONFIG/DATABASE), z którego czyta je DF_MySQL
-CONFIG=src/Niezawodna_Drukarka_Fiskalna/Niezawodna_Drukarka_Fiskalna/config.xml
-ustawienie()
-{
-    sed -n "s:.*<$1>\(.*\)</$1>.*:\1:p" $CONFIG | sed 's/&lt;/</g; s/&gt;/>/g; s/&amp;/\&/g'
-}
-SERWER_BAZY=$(ustawienie Server)
-BAZA=$(ustawienie Database)
-UZYTKOWNIK=$(ustawienie Uid)
-HASLO=$(ustawienie Password)
-
 for plik in "$RUN"/*.pid; do
     [ -e "$plik" ] || continue
     kill "$(cat "$plik")" 2>/dev/null || true
@@ -56,6 +45,17 @@ czekaj_na_port()
 
 dotnet build Niezawodna_Drukarka_Fiskalna.slnx > "$RUN/build.log" 2>&1 || { cat "$RUN/build.log"; exit 1; }
 gcc -shared -fPIC -o stubs/bin/linie_modemu.so stubs/linie_modemu.c -ldl
+
+# Ustawienia bazy danych z config.xml (/CONFIG/DATABASE), z którego czyta je DF_MySQL
+CONFIG=src/Niezawodna_Drukarka_Fiskalna/Niezawodna_Drukarka_Fiskalna/config.xml
+ustawienie()
+{
+    sed -n "s:.*<$1>\(.*\)</$1>.*:\1:p" $CONFIG | sed 's/&lt;/</g; s/&gt;/>/g; s/&amp;/\&/g'
+}
+SERWER_BAZY=$(ustawienie Server)
+BAZA=$(ustawienie Database)
+UZYTKOWNIK=$(ustawienie Uid)
+HASLO=$(ustawienie Password)
 
 # Baza danych dla DF_MySQL: host, baza, użytkownik, tabela i wolne sloty
 grep -q "$SERWER_BAZY" /etc/hosts || echo "127.0.0.1 $SERWER_BAZY" >> /etc/hosts
