@@ -67,7 +67,7 @@ CREATE USER IF NOT EXISTS '$UZYTKOWNIK'@'%' IDENTIFIED BY '$HASLO';
 GRANT ALL ON $BAZA.* TO '$UZYTKOWNIK'@'localhost';
 GRANT ALL ON $BAZA.* TO '$UZYTKOWNIK'@'%';
 SQL
-mysql "$BAZA" < src/C_/communication.sql
+mysql "$BAZA" < src/Niezawodna_Drukarka_Fiskalna/Niezawodna_Drukarka_Fiskalna/communication.sql
 mysql "$BAZA" -e "REPLACE INTO communication VALUES ($SLOT_PRZEKAZNIKA, '', '', 'WOLNY'), ($SLOT_WOLNY, '', '', 'WOLNY');"
 
 DRUKARKA=stubs/Drukarka/bin/Debug/net48/Drukarka.exe
