@@ -1226,9 +1226,7 @@ namespace DF_PROTOCOL
         {
             string wynik_operacji=null;
             bool _wynik_operacji = false;
-            int Wysokosc;
-            int Szerokosc;
-            int CFG_Size;
+            int dlugosc_ramki_danych;
             string str;
             str = Parsowanie(Rozkaz);
 
@@ -1275,12 +1273,10 @@ namespace DF_PROTOCOL
                                 {
                                     if (Buffor[1] == 0x72)
                                     {
-                                        Wysokosc = Buffor[2];
-                                        Szerokosc = Buffor[3];
-                                        CFG_Size = (Wysokosc * 256) + Szerokosc;
-                                        Array.Resize(ref Buffor, CFG_Size + 4);
+                                        dlugosc_ramki_danych = (Buffor[2] * 256) + Buffor[3];
+                                        Array.Resize(ref Buffor, dlugosc_ramki_danych + 4);
 
-                                        if ((wynik_operacji = this.TCP_Read(Buffor, 4, CFG_Size)) == "OK")
+                                        if ((wynik_operacji = this.TCP_Read(Buffor, 4, dlugosc_ramki_danych)) == "OK")
                                         {
                                             ilosc_danych_odebranych = Buffor.Length;
                                             wynik_operacji = "ODCZYT";
@@ -1312,9 +1308,7 @@ namespace DF_PROTOCOL
         {
             string wynik_operacji = null;
             bool _wynik_operacji = false;
-            int Wysokosc;
-            int Szerokosc;
-            int CFG_Size;
+            int dlugosc_ramki_danych;
             string str;
             str = Parsowanie(Rozkaz);
 
@@ -1357,12 +1351,10 @@ namespace DF_PROTOCOL
                                 {
                                     if (Buffor[1] == 0x72)
                                     {
-                                        Wysokosc = Buffor[2];
-                                        Szerokosc = Buffor[3];
-                                        CFG_Size = (Wysokosc * 256) + Szerokosc;
-                                        Array.Resize(ref Buffor, CFG_Size + 4);
+                                        dlugosc_ramki_danych = (Buffor[2] * 256) + Buffor[3];
+                                        Array.Resize(ref Buffor, dlugosc_ramki_danych + 4);
 
-                                        if ((wynik_operacji = this.TCP_Read(Buffor, 4, CFG_Size)) == "OK")
+                                        if ((wynik_operacji = this.TCP_Read(Buffor, 4, dlugosc_ramki_danych)) == "OK")
                                         {
                                             ilosc_danych_odebranych = Buffor.Length;
                                             wynik_operacji = Analizuj_Ramke_Odpowiedzi(Buffor, Rozkaz);
@@ -1398,9 +1390,7 @@ namespace DF_PROTOCOL
         {
             string wynik_operacji = null;
             bool _wynik_operacji = false;
-            int Wysokosc;
-            int Szerokosc;
-            int CFG_Size;
+            int dlugosc_ramki_danych;
             string str;
             str = Parsowanie(Rozkaz);
             
@@ -1446,12 +1436,10 @@ namespace DF_PROTOCOL
                                 {
                                     if (Buffor[1] == 0x72)
                                     {
-                                        Wysokosc = Buffor[2];
-                                        Szerokosc = Buffor[3];
-                                        CFG_Size = (Wysokosc * 256) + Szerokosc;
-                                        Array.Resize(ref Buffor, CFG_Size + 4);
+                                        dlugosc_ramki_danych = (Buffor[2] * 256) + Buffor[3];
+                                        Array.Resize(ref Buffor, dlugosc_ramki_danych + 4);
 
-                                        if ((wynik_operacji = this.RS_Read(Buffor, 4, CFG_Size)) == "OK")
+                                        if ((wynik_operacji = this.RS_Read(Buffor, 4, dlugosc_ramki_danych)) == "OK")
                                         {
                                             ilosc_danych_odebranych = Buffor.Length;
                                             wynik_operacji = "ODCZYT";
@@ -1483,9 +1471,7 @@ namespace DF_PROTOCOL
         {
             string wynik_operacji = null;
             bool _wynik_operacji = false;
-            int Wysokosc;
-            int Szerokosc;
-            int CFG_Size;
+            int dlugosc_ramki_danych;
             string str;
             str = Parsowanie(Rozkaz);
 
@@ -1528,12 +1514,10 @@ namespace DF_PROTOCOL
                                 {
                                     if (Buffor[1] == 0x72)
                                     {
-                                        Wysokosc = Buffor[2];
-                                        Szerokosc = Buffor[3];
-                                        CFG_Size = (Wysokosc * 256) + Szerokosc;
-                                        Array.Resize(ref Buffor, CFG_Size + 4);
+                                        dlugosc_ramki_danych = (Buffor[2] * 256) + Buffor[3];
+                                        Array.Resize(ref Buffor, dlugosc_ramki_danych + 4);
 
-                                        if ((wynik_operacji = this.RS_Read(Buffor, 4, CFG_Size)) == "OK")
+                                        if ((wynik_operacji = this.RS_Read(Buffor, 4, dlugosc_ramki_danych)) == "OK")
                                         {
                                             ilosc_danych_odebranych = Buffor.Length;
                                             wynik_operacji = Analizuj_Ramke_Odpowiedzi(Buffor, Rozkaz);
