@@ -247,7 +247,7 @@ namespace DF_PROTOCOL
         public string RS_Read(byte[] buffer, int offset, int count)
         {
             string wynik_operacji="";
-            bool wyjscie_z_while = true;
+            bool drukarka_obecna = true;
             bool kontynuuj = false;
 
             do
@@ -260,9 +260,9 @@ namespace DF_PROTOCOL
                 }
                 catch (TimeoutException)
                 {
-                    wyjscie_z_while = DF_KONTROLA_OBECNOSCI("RS");
+                    drukarka_obecna = DF_KONTROLA_OBECNOSCI("RS");
 
-                    if (wyjscie_z_while == true)
+                    if (drukarka_obecna == true)
                     {
                         kontynuuj = false;
                         oczekiwanie_liczba++;
@@ -701,7 +701,7 @@ namespace DF_PROTOCOL
         private string TCP_Read(byte[] buffer, int offset, int size)
         {            
             string wynik_operacji = "";
-            bool wyjscie_z_while = true;
+            bool drukarka_obecna = true;
             bool kontynuuj = false;
 
             do
@@ -719,9 +719,9 @@ namespace DF_PROTOCOL
 
                     if (socketException != null && socketException.ErrorCode == 10060) // TimeOut
                     {
-                        wyjscie_z_while = DF_KONTROLA_OBECNOSCI("TCP");
+                        drukarka_obecna = DF_KONTROLA_OBECNOSCI("TCP");
                         
-                        if (wyjscie_z_while == true)
+                        if (drukarka_obecna == true)
                         {
                             kontynuuj = false;
                             oczekiwanie_liczba++;
