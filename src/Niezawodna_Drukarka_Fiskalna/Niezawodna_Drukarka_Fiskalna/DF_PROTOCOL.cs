@@ -298,7 +298,7 @@ namespace DF_PROTOCOL
             Rozkaz = Rozkaz.Replace("\r\n ", "");
             Rozkaz = Rozkaz.Replace("MFB1", "" + ((char)0x81) + "");
             Rozkaz = Rozkaz.Replace("MFB2", "" + ((char)0x82) + "");
-            Rozkaz = Rozkaz.Replace("ESC", "" + ((char)0x1b) + "");
+            Rozkaz = Rozkaz.Replace("ESC", "" + ((char)ESC) + "");
             Rozkaz = Rozkaz.Replace("MFB", "" + ((char)0x80) + "");
             Rozkaz = Rozkaz.Replace("MFE", "" + ((char)0x83) + "");
             Rozkaz = Rozkaz.Replace("SEP", "" + ((char)0x00) + "");
@@ -717,7 +717,7 @@ namespace DF_PROTOCOL
                 {
                     SocketException socketException = ex.InnerException as SocketException;
 
-                    if (socketException != null && socketException.ErrorCode == 10060) // TimeOut
+                    if (socketException != null && socketException.SocketErrorCode == SocketError.TimedOut)
                     {
                         drukarka_obecna = DF_KONTROLA_OBECNOSCI("TCP");
                         
