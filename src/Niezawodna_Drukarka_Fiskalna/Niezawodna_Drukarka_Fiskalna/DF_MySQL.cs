@@ -28,8 +28,7 @@ namespace DF_PROTOCOL
             password = baza.SelectSingleNode("Password").InnerText;
             //Inicjalizacja włąsności połączenia z bazą
             string connString = "SERVER=" + server + ";" + "DATABASE=" + database + ";" + "UID=" + uid + ";" + "PASSWORD=" + password + ";";
-            MySqlConnection Connection_New = new MySqlConnection(connString);
-            return Connection_New;
+            return new MySqlConnection(connString);
         }
 
         //Pobiera i zwraca datatable zawierające aktualnie znajdujące się w bazie informacje

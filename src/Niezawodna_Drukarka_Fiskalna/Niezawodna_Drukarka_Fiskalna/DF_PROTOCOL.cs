@@ -145,7 +145,7 @@ namespace DF_PROTOCOL
         public int RDP_Sesja { get { return _nr_Sesji; } set { _nr_Sesji = value; } }
 
         public byte[] DF_Status { get { return _STATUS_DF; } }
-        public string DF_Error { get { return Ostatni_blad_fatalny; } set { Ostatni_blad_fatalny=""; Ostatni_blad_fatalny = value; } }
+        public string DF_Error { get { return Ostatni_blad_fatalny; } set { Ostatni_blad_fatalny = value; } }
 
         private string _TCP_port;
         private string _port;
