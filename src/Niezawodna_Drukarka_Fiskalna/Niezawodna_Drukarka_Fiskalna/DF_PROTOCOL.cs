@@ -1016,10 +1016,10 @@ namespace DF_PROTOCOL
             string wynik_operacji = "";
 
             if(_interface == "TCP")
-                wynik_operacji = TCP_Wykonaj_Rozkaz_Z_Aanaliza(nazwa_interfejsu, DF_ROZKAZ_ZAPYTAJ_O_BLAD);
+                wynik_operacji = TCP_Wykonaj_Rozkaz_Z_Analiza(nazwa_interfejsu, DF_ROZKAZ_ZAPYTAJ_O_BLAD);
 
             if(_interface == "RS")
-                wynik_operacji = RS_Wykonaj_Rozkaz_Z_Aanaliza(nazwa_interfejsu, DF_ROZKAZ_ZAPYTAJ_O_BLAD);
+                wynik_operacji = RS_Wykonaj_Rozkaz_Z_Analiza(nazwa_interfejsu, DF_ROZKAZ_ZAPYTAJ_O_BLAD);
 
             return wynik_operacji;
         }
@@ -1104,7 +1104,7 @@ namespace DF_PROTOCOL
         {
             string str = "";            
             bool _wynik_operacji = false;
-            byte[] Buffor2 = new byte[12];
+            byte[] Buffor_statusu = new byte[12];
 
             str = Parsowanie(DF_ROZKAZ_ZAPYTAJ_O_STATUS_DLUGI);
 
@@ -1114,16 +1114,16 @@ namespace DF_PROTOCOL
                 {
                     stm.Write(System.Text.Encoding.GetEncoding(28591).GetBytes(str), 0, str.Length);
 
-                    Array.Resize(ref Buffor2, 12);
+                    Array.Resize(ref Buffor_statusu, 12);
 
-                    ReadExact(stm, Buffor2, 0, 12);
+                    ReadExact(stm, Buffor_statusu, 0, 12);
 
                     for (int ix = 0; ix < 12; ix++)
                     {
-                        _STATUS_DF[ix] = Buffor2[ix];
+                        _STATUS_DF[ix] = Buffor_statusu[ix];
                         if (ix > 3)
                         {
-                            Aktualizuj_ustawienia_statusu(Buffor2[ix], (ix - 4 + 1));
+                            Aktualizuj_ustawienia_statusu(Buffor_statusu[ix], (ix - 4 + 1));
                         }
 
                     }
@@ -1143,16 +1143,16 @@ namespace DF_PROTOCOL
                 {
                     RS_Write(str);
 
-                    Array.Resize(ref Buffor2, 12);
+                    Array.Resize(ref Buffor_statusu, 12);
 
-                    RS_ReadExact(Buffor2, 0, 12);
+                    RS_ReadExact(Buffor_statusu, 0, 12);
 
                     for (int ix = 0; ix < 12; ix++)
                     {
-                        _STATUS_DF[ix] = Buffor2[ix];
+                        _STATUS_DF[ix] = Buffor_statusu[ix];
                         if (ix > 3)
                         {
-                            Aktualizuj_ustawienia_statusu(Buffor2[ix], (ix - 4 + 1));
+                            Aktualizuj_ustawienia_statusu(Buffor_statusu[ix], (ix - 4 + 1));
                         }
 
                     }
@@ -1304,7 +1304,7 @@ namespace DF_PROTOCOL
             return wynik_operacji;
         }
 
-        private string TCP_Wykonaj_Rozkaz_Z_Aanaliza(string Adres_IP, string Rozkaz)
+        private string TCP_Wykonaj_Rozkaz_Z_Analiza(string Adres_IP, string Rozkaz)
         {
             string wynik_operacji = null;
             bool _wynik_operacji = false;
@@ -1467,7 +1467,7 @@ namespace DF_PROTOCOL
             return wynik_operacji;
         }
 
-        private string RS_Wykonaj_Rozkaz_Z_Aanaliza(string Com_nazwa, string Rozkaz)
+        private string RS_Wykonaj_Rozkaz_Z_Analiza(string Com_nazwa, string Rozkaz)
         {
             string wynik_operacji = null;
             bool _wynik_operacji = false;
@@ -1587,7 +1587,7 @@ namespace DF_PROTOCOL
             return wynik_operacji;
         }
 
-        private string RDP_Wykonaj_Rozkaz_Z_Aanaliza(int Slot, string ROZKAZ)
+        private string RDP_Wykonaj_Rozkaz_Z_Analiza(int Slot, string ROZKAZ)
         {
             string wynik_operacji = "";
 
@@ -1633,7 +1633,7 @@ namespace DF_PROTOCOL
             if (Interfejs == "TCP")
             {
                 if (Status_Drukarki("TCP", Interfejs_Nazwa) == "ON-LINE")
-                    wynik_operacji = TCP_Wykonaj_Rozkaz_Z_Aanaliza(Interfejs_Nazwa, DF_ROZKAZ_ZAPYTAJ_STATUS_MF);
+                    wynik_operacji = TCP_Wykonaj_Rozkaz_Z_Analiza(Interfejs_Nazwa, DF_ROZKAZ_ZAPYTAJ_STATUS_MF);
                 else
                     wynik_operacji = "OFF-LINE";
             }
